@@ -1,10 +1,8 @@
 using Torritix.Client.Framework.Common;
 using Torritix.TechHub.Common.Utilities;
 using Torritix.TechHub.Datatypes;
-using Torritix.TechHub.Sdk.Common.Utilities.Logging;
 using Torritix.TechHub.Sdk.Exceptions;
 using IDtpLog = Torritix.TechHub.Sdk.Common.Utilities.Logging.IDtpLog;
-using Torritix.TechHub.Plugins;
 using Torritix.TechHub.Sdk.Common.Utilities.Extensions;
 
 namespace Torritix.TechHub.Plugins

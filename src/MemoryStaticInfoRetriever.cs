@@ -1,7 +1,6 @@
 using Torritix.Client.Framework.Common;
 using Torritix.TechHub.Datatypes;
 using IDtpLog = Torritix.TechHub.Sdk.Common.Utilities.Logging.IDtpLog;
-using Torritix.TechHub.Plugins;
 using Torritix.TechHub.Sdk.Common.Utilities.Extensions;
 
 
