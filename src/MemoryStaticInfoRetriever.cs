@@ -27,8 +27,8 @@ namespace Torritix.TechHub.Plugins
         {
             using (var helper = new WmiHelper(@"ROOT\CIMV2", "Win32_PhysicalMemoryArray")) //Win32_PhysicalMemoryArray -> MaxCapacity
             {
-                var Instances = helper.Collection?.OfType<System.Management.ManagementObject>().ToList().FirstOrDefault();
-                if (Instances == null)
+                var instance = helper.Collection?.OfType<System.Management.ManagementObject>().ToList().FirstOrDefault();
+                if (instance == null)
                 {
                     // A missing array is thrown as NotSupportedException, which
                     // GetMemoryStaticInfo catches and turns into a null result.
@@ -38,7 +38,7 @@ namespace Torritix.TechHub.Plugins
 
                 // MaxCapacity is reported in kilobytes, which matches the Kilobytes field it is
                 // stored in. A missing value gives 0.
-                return Instances.GetValueOrDefault<ulong>("MaxCapacity", 0);
+                return instance.GetValueOrDefault<ulong>("MaxCapacity", 0);
             }
         }
 
@@ -46,23 +46,23 @@ namespace Torritix.TechHub.Plugins
         {
             // Capacity is summed over every module. With no modules the total is 0, not an error,
             // and ulong leaves no realistic risk of overflow.
-            ulong TotalCapacityInBytes = 0;
+            ulong totalCapacityInBytes = 0;
             using (var helper = new WmiHelper(@"ROOT\CIMV2", "Win32_PhysicalMemory")) //Win32_PhysicalMemory
             {
-                var Instances = helper.Collection;
-                if (Instances == null)
+                var instances = helper.Collection;
+                if (instances == null)
                 {
                     _log.Error("Failure during the collection of Memory information.").Debug("Unknown error during WMI query");
                     throw new NotSupportedException("Unknown error during WMI query");
                 }
 
-                foreach (System.Management.ManagementObject p in Instances)
+                foreach (System.Management.ManagementObject module in instances)
                 {
                     // A module without Capacity adds 0 instead of failing the whole sum.
-                    TotalCapacityInBytes += p.GetValueOrDefault<ulong>("Capacity", 0);
+                    totalCapacityInBytes += module.GetValueOrDefault<ulong>("Capacity", 0);
                 }
             }
-            return TotalCapacityInBytes;
+            return totalCapacityInBytes;
         }
 
         /// <inheritdoc/>
