@@ -27,7 +27,7 @@ namespace Torritix.TechHub.Plugins
         {
             using (var helper = new WmiHelper(@"ROOT\CIMV2", "Win32_PhysicalMemoryArray")) //Win32_PhysicalMemoryArray -> MaxCapacity
             {
-                var instance = helper.Collection?.OfType<System.Management.ManagementObject>().ToList().FirstOrDefault();
+                var instance = helper.Collection?.OfType<System.Management.ManagementObject>().FirstOrDefault();
                 if (instance == null)
                 {
                     // A missing array is thrown as NotSupportedException, which
