@@ -169,17 +169,17 @@ namespace Torritix.TechHub.Plugins
         private IPdhCounter _counterAvailableBytes;
 
         /// <summary>
-        /// PDH counter object for memory page perf seconds.
+        /// PDH counter object for memory pages per second.
         /// </summary>
         private IPdhCounter _counterPagesPerSec;
 
         /// <summary>
-        /// PDH counter object for memory fault perf seconds.
+        /// PDH counter object for memory page faults per second.
         /// </summary>
         private IPdhCounter _counterFaultsPerSec;
 
         /// <summary>
-        /// PDH query query object used to update counter values.
+        /// PDH query object used to update counter values.
         /// </summary>
         private IPdhQuery _pdhQuery;
     }
